@@ -280,11 +280,12 @@ namespace SolreTec.FishAttractor
         /// <summary>
         /// Bakes each child timber's transform relative to the group into one merged mesh, then
         /// destroys the children. This leaves one filter and one renderer per group, which is less
-        /// to draw. Each group must not already carry a MeshFilter of its own.
+        /// to draw. Each group must not already carry a MeshFilter of its own. Inactive timbers are
+        /// included, since a cloned prefab and its worn and broken groups are inactive.
         /// </summary>
         static void Combine(GameObject group, Material material)
         {
-            var parts = group.GetComponentsInChildren<MeshFilter>();
+            var parts = group.GetComponentsInChildren<MeshFilter>(true);
             var combine = new CombineInstance[parts.Length];
             for (int i = 0; i < combine.Length; i++) combine[i] = new CombineInstance { mesh = parts[i].sharedMesh, transform = group.transform.worldToLocalMatrix * parts[i].transform.localToWorldMatrix };
             var mesh = new Mesh(); mesh.CombineMeshes(combine, true, true);

@@ -1,0 +1,31 @@
+// The start: does the game's part, as the host does, and shows what the plug-in adds. The local
+// player builds a Fish Attractor and a Fish Trap at the shore, loads them, and an hour passes.
+using System;
+using System.IO;
+using System.Linq;
+using BepInEx;
+using Jotunn.Managers;
+using SolreTec.FishAttractor;
+using UnityEngine;
+
+Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+Host.StartWorld(1);
+Host.LoadPlugin(typeof(Plugin));
+var player = Player.m_localPlayer;
+var prefabs = PrefabManager.Instance;
+
+var attractor = Host.Place(prefabs.GetPrefab("oct_fish_attractor"), new Vector3(0.5f, 30.5f, 0));
+var trap = Host.Place(prefabs.GetPrefab("oct_fish_trap"), new Vector3(1.5f, 30f, 4));
+player.GetInventory().AddItem(prefabs.GetPrefab("DeerMeat"), 5);
+attractor.GetComponent<Attractor>().Interact(player, false, false);
+var container = trap.GetComponent<Container>();
+container.GetInventory().AddItem(prefabs.GetPrefab("FishingBait"), 10);
+
+Host.Advance(3600);
+
+Console.WriteLine();
+Console.WriteLine("Fish Attractor:\n" + attractor.GetComponent<Attractor>().GetHoverText());
+Console.WriteLine();
+Console.WriteLine("Fish Trap:\n" + container.GetHoverText());
+Console.WriteLine();
+Console.WriteLine("Trap contents: " + string.Join(", ", container.GetInventory().GetAllItems().Select(i => i.m_dropPrefab.name + " x" + i.m_stack)));
