@@ -46,7 +46,7 @@ namespace SolreTec.FishAttractor
         /// <summary>
         /// Loss chance falls from 0.25 at skill 0 to 0.15 at skill 100.
         /// </summary>
-        public static double Loss(float skill) { return 0.25d - Skill(skill) * 0.002d; }
+        public static double Loss(float skill) { return 0.25d - Skill(skill) * 0.001d; }
         public static bool Eligible(bool correctBait, bool discovered, int nativeBiomes, int currentBiome)
         { return correctBait && (discovered || (nativeBiomes & currentBiome) != 0); }
         public static bool UnlockOnCollection(int before, int after, int catchCredits)
