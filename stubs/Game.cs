@@ -138,7 +138,7 @@ public class ItemDrop : MonoBehaviour
     [Serializable]
     public class ItemData
     {
-        public class SharedData { public string m_name = ""; public int m_maxStackSize = 1; }
+        [Serializable] public class SharedData { public string m_name = ""; public int m_maxStackSize = 1; }
         public GameObject m_dropPrefab;
         public int m_stack = 1;
         public SharedData m_shared = new SharedData();

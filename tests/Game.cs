@@ -32,5 +32,17 @@ namespace FishAttractor.Tests
         protected static Plugin Load() => (Plugin)Host.LoadPlugin(typeof(Plugin));
 
         protected static GameObject Prefab(string name) => PrefabManager.Instance.GetPrefab(name);
+
+        /// <summary>
+        /// A host's reply to a trap (after the world and trap id) that applies attempt id with a catch.
+        /// </summary>
+        protected static ZPackage Reply(long id, string fish)
+        {
+            var reply = new ZPackage();
+            reply.Write(id); reply.Write(true); reply.Write(false); reply.Write(fish); reply.Write("FishingBait");
+            reply.Write(0d); reply.Write("Fish caught"); reply.Write("Ingrid"); reply.Write(0f); reply.Write(3); reply.Write(1);
+            reply.SetPos(0);
+            return reply;
+        }
     }
 }

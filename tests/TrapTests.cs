@@ -70,11 +70,7 @@ namespace FishAttractor.Tests
             Assert.Equal(caught ? 1 : 0, Data.GetInt("oct_trap_credit_Fish1"));
             Assert.Equal(caught ? "FishingBait:4;Fish1:1" : "FishingBait:4", Data.GetString("items"));
 
-            var reply = new ZPackage();
-            reply.Write(Data.GetLong("oct_trap_applied_v2")); reply.Write(true); reply.Write(false); reply.Write("Fish1"); reply.Write("FishingBait");
-            reply.Write(0d); reply.Write("Fish caught"); reply.Write("Ingrid"); reply.Write(0f); reply.Write(3); reply.Write(1);
-            reply.SetPos(0);
-            trap.GetComponent<FishTrap>().Receive(reply);
+            trap.GetComponent<FishTrap>().Receive(Reply(Data.GetLong("oct_trap_applied_v2"), "Fish1"));
             Assert.Equal((4, caught ? 1 : 0), (Stored("FishingBait"), Stored("Fish1")));
         }
 
