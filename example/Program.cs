@@ -8,7 +8,9 @@ using Jotunn.Managers;
 using SolreTec.FishAttractor;
 using UnityEngine;
 
+// Settings and the trap ledger go under the output folder, cleared so that each run starts anew.
 Paths.ConfigPath = Path.Combine(AppContext.BaseDirectory, "BepInEx", "config");
+if (Directory.Exists(Paths.ConfigPath)) Directory.Delete(Paths.ConfigPath, true);
 Host.StartWorld(1);
 Host.LoadPlugin(typeof(Plugin));
 var player = Player.m_localPlayer;
@@ -17,7 +19,7 @@ var prefabs = PrefabManager.Instance;
 var attractor = Host.Place(prefabs.GetPrefab("oct_fish_attractor"), new Vector3(0.5f, 30.5f, 0));
 var trap = Host.Place(prefabs.GetPrefab("oct_fish_trap"), new Vector3(1.5f, 30f, 4));
 player.GetInventory().AddItem(prefabs.GetPrefab("DeerMeat"), 5);
-attractor.GetComponent<Attractor>().Interact(player, false, false);
+for (int i = 0; i < 5; i++) attractor.GetComponent<Attractor>().Interact(player, false, false);
 var container = trap.GetComponent<Container>();
 container.GetInventory().AddItem(prefabs.GetPrefab("FishingBait"), 10);
 
