@@ -157,14 +157,14 @@ namespace FishAttractor.Tests
             Build(bait: null);
             Me.m_customData["oct_fishtrap_discovered_v1"] = "Fish3,Bogus";
             Me.m_skillFactors[Skills.SkillType.Fishing] = .35f;
+            TrapProfile Profile() => JsonConvert.DeserializeObject<TrapLedger>(File.ReadAllText(Ledger())).Profiles[Me.GetPlayerID()];
             Host.Advance(1);
-            var profile = JsonConvert.DeserializeObject<TrapLedger>(File.ReadAllText(Ledger())).Profiles[Me.GetPlayerID()];
-            Assert.Equal(("Ingrid", 35f, "Fish3"), (profile.Name, profile.Skill, string.Join(",", profile.Fish)));
+            Assert.Equal(("Ingrid", 35f, "Fish3"), (Profile().Name, Profile().Skill, string.Join(",", Profile().Fish)));
             Me.m_playerName = "Astrid";
             Host.Advance(5);
-            Assert.Equal("Ingrid", JsonConvert.DeserializeObject<TrapLedger>(File.ReadAllText(Ledger())).Profiles[Me.GetPlayerID()].Name);
+            Assert.Equal("Ingrid", Profile().Name);
             Host.Advance(5);
-            Assert.Equal("Astrid", JsonConvert.DeserializeObject<TrapLedger>(File.ReadAllText(Ledger())).Profiles[Me.GetPlayerID()].Name);
+            Assert.Equal("Astrid", Profile().Name);
         }
 
         [Fact]
