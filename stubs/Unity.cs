@@ -134,8 +134,7 @@ namespace UnityEngine
         {
             if (go == null || go.destroyed) return;
             foreach (var child in go.transform.children.ToList()) Destroy(child.gameObject);
-            foreach (var c in go.components.ToList()) { if (c is MonoBehaviour b && b.awake) Call(b, "OnDestroy"); c.destroyed = true; }
-            invokes.RemoveAll(i => i.Target.gameObject == go);
+            foreach (var c in go.components.ToList()) Destroy(c);
             go.destroyed = true;
             go.transform.Attach(null);
             objects.Remove(go);
@@ -188,9 +187,7 @@ namespace UnityEngine
             }
             var root = Copy(original, parent);
             if (parent == null) root.name = original.name + "(Clone)";
-            foreach (var (from, to) in pairs)
-                foreach (var field in from.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
-                    if (Serialized(field.FieldType)) field.SetValue(to, CopyValue(field.GetValue(from), map));
+            foreach (var (from, to) in pairs) CopyFields(from, to, map);
             if (position.HasValue) root.transform.position = position.Value;
             if (rotation.HasValue) root.transform.localRotation = rotation.Value;
             Wake(root);
@@ -219,9 +216,13 @@ namespace UnityEngine
             var type = value.GetType();
             if (type.IsValueType || !Serialized(type)) return value;
             var clone = Activator.CreateInstance(type, true);
-            foreach (var field in type.GetFields(BindingFlags.Public | BindingFlags.Instance))
-                if (Serialized(field.FieldType)) field.SetValue(clone, CopyValue(field.GetValue(value), map));
+            CopyFields(value, clone, map);
             return clone;
+        }
+        static void CopyFields(object from, object to, Dictionary<Object, Object> map)
+        {
+            foreach (var field in from.GetType().GetFields(BindingFlags.Public | BindingFlags.Instance))
+                if (Serialized(field.FieldType)) field.SetValue(to, CopyValue(field.GetValue(from), map));
         }
     }
 

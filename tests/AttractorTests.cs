@@ -22,7 +22,7 @@ namespace FishAttractor.Tests
             return Me.GetInventory().GetAllItems().First(i => i.m_dropPrefab.name == prefab);
         }
 
-        int Held(string prefab) => Me.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+        int Held(string prefab) => Count(Me.GetInventory(), prefab);
 
         string Chum => attractor.GetComponent<ZNetView>().GetZDO().GetString("oct_fish_bait");
 

@@ -2,6 +2,7 @@
 // settings in a folder of the test's own, and the console kept so that log lines can be read.
 using System;
 using System.IO;
+using System.Linq;
 using BepInEx;
 using Jotunn.Managers;
 using SolreTec.FishAttractor;
@@ -32,6 +33,9 @@ namespace FishAttractor.Tests
         protected static Plugin Load() => (Plugin)Host.LoadPlugin(typeof(Plugin));
 
         protected static GameObject Prefab(string name) => PrefabManager.Instance.GetPrefab(name);
+
+        protected static int Count(Inventory inventory, string prefab) =>
+            inventory.GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
 
         /// <summary>
         /// A host's reply to a trap (after the world and trap id) that applies attempt id with a catch.

@@ -25,7 +25,7 @@ namespace FishAttractor.Tests
             if (bait != null) trap.GetInventory().AddItem(Prefab(bait), amount);
         }
 
-        int Stored(string prefab) => trap.GetInventory().GetAllItems().Where(i => i.m_dropPrefab.name == prefab).Sum(i => i.m_stack);
+        int Stored(string prefab) => Count(trap.GetInventory(), prefab);
 
         ZDO Data => trap.GetComponent<ZNetView>().GetZDO();
 
