@@ -469,8 +469,8 @@ namespace SolreTec.FishAttractor
 
         private bool Water(out Vector3 result)
         {
-            // Checks the trap position first, then 8 points 3 away at 45-degree steps, starting
-            // along +x. The first point that passes is returned.
+            // Checks the trap position first, then 8 points 3 away at 45-degree steps, from 45
+            // degrees round to +x. The first point that passes is returned.
             for (int i = 0; i < 9; i++)
             {
                 float angle = i * Mathf.PI / 4f;
