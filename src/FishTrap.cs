@@ -187,7 +187,7 @@ namespace SolreTec.FishAttractor
             // is never in Loaded and Tick is never scheduled.
             if (!view || !view.IsValid() || !container)
                 return;
-            storage = Chainloader.PluginInfos["SolreTec.FishAttractor"]
+            storage = Chainloader.PluginInfos[Plugin.Guid]
                 .Instance.Config.Bind("Fish trap", "Stored fish limit",
                 20,
                 new ConfigDescription(
@@ -305,7 +305,7 @@ namespace SolreTec.FishAttractor
                         suitable;
                 // Catchable fish for this bait that still fit in the inventory. It is empty when
                 // there is no bait.
-                string[] known = bait == null ? new string[0] :
+                string[] fits = bait == null ? new string[0] :
                     Catalog[bait.m_dropPrefab.name].Where(c =>
                     {
                         GameObject prefab = PrefabManager.Instance
@@ -319,7 +319,7 @@ namespace SolreTec.FishAttractor
                     !suitable ? "Needs suitable water" :
                     stored >= storage.Value ? "Fish storage full" :
                     bait == null ? "Load fishing bait" :
-                    known.Length == 0 ? "No inventory space" : "";
+                    fits.Length == 0 ? "No inventory space" : "";
                 view.GetZDO().Set("oct_trap_local_status", local);
                 // After 45 seconds without a reply this overrides the last host status. The next
                 // reply replaces it again.
@@ -330,7 +330,7 @@ namespace SolreTec.FishAttractor
                 // and timing keep arriving.
                 TrapService.Instance.Request(this, startAttempt,
                     bait == null ? "" : bait.m_dropPrefab.name,
-                    known, water);
+                    fits, water);
             }
             catch (System.Exception caught)
             {
@@ -401,8 +401,8 @@ namespace SolreTec.FishAttractor
             if (!none && (!fish || !inv.CanAddItem(fish, 1)))
                 return;
             // A copy of one bait is kept so it can be given back if the fish cannot be added.
-            ItemDrop.ItemData image = bait.Clone();
-            image.m_stack = 1;
+            ItemDrop.ItemData copy = bait.Clone();
+            copy.m_stack = 1;
             // The id is marked as applied before the removal. If the removal fails it becomes id -
             // 1, so this id can pass the check again.
             zdo.Set("oct_trap_applied_v2", id);
@@ -418,8 +418,8 @@ namespace SolreTec.FishAttractor
                 // again.
                 if (!inv.AddItem(fish, 1))
                 {
-                    if (!inv.AddItem(image))
-                        ItemDrop.DropItem(image, 1,
+                    if (!inv.AddItem(copy))
+                        ItemDrop.DropItem(copy, 1,
                             transform.position + Vector3.up,
                             Quaternion.identity);
                     return;
@@ -456,8 +456,8 @@ namespace SolreTec.FishAttractor
                 " | Fishing " + skill.ToString("0") + "\n" +
                 status + "\n" +
                 "Shared stock: " +
-                zdo.GetInt("oct_trap_stock", 3) +
-                "/3 | Nearby traps (20m): " +
+                zdo.GetInt("oct_trap_stock", TrapEconomy.Stock) +
+                "/" + TrapEconomy.Stock + " | Nearby traps (20m): " +
                 zdo.GetInt("oct_trap_nearby", 1) +
                 "\nAttempt: " +
                 (TrapEconomy.Interval(skill) / 60d).ToString("0.#") +
