@@ -106,7 +106,7 @@ namespace SolreTec.FishAttractor
                 wnt.m_broken = MakeVisual(prefab, "broken", beamMesh, beamRenderer.sharedMaterial);
                 wnt.m_worn.SetActive(false); wnt.m_broken.SetActive(false);
                 wnt.m_fragmentRoots = new[] { wnt.m_new };
-                wnt.m_comOffset = new Vector3(0, 0, 0);
+                wnt.m_comOffset = Vector3.zero;
                 // The colliders match the built shapes. The bar covers the post from y 0 to 1.1,
                 // centred at 0.55, at x -0.4. The deck covers the basket: its rim of radius 0.34
                 // around x 0.3 spans x -0.04 to 0.64, and it runs from y -1 to -0.5, centred at
@@ -223,13 +223,13 @@ namespace SolreTec.FishAttractor
             // Picks the longest extent; ties go to x, then y. A beam 2 long in y and 0.2 in x and
             // z gets up as its axis, which is then rotated onto forward.
             Vector3 axis = s.x >= s.y && s.x >= s.z ? Vector3.right : s.y >= s.z ? Vector3.up : Vector3.forward;
-            var up = Quaternion.FromToRotation(axis, Vector3.forward);
+            var align = Quaternion.FromToRotation(axis, Vector3.forward);
             for (int i = 0; i < v.Length; i++)
             {
                 Vector3 p = v[i] - b.center;
                 // Dividing by each extent scales every side to length 1, so the vertices fall
                 // within ±0.5 before the rotation.
-                v[i] = up * new Vector3(p.x / s.x, p.y / s.y, p.z / s.z);
+                v[i] = align * new Vector3(p.x / s.x, p.y / s.y, p.z / s.z);
             }
             mesh.vertices = v; mesh.RecalculateNormals(); mesh.RecalculateBounds();
             return mesh;
@@ -326,9 +326,9 @@ namespace SolreTec.FishAttractor
                     // divides out the root's scale, so the copies match the piece as authored.
                     timber.transform.localPosition = prefab.transform.InverseTransformPoint(renderer.transform.position);
                     timber.transform.localRotation = Quaternion.Inverse(prefab.transform.rotation) * renderer.transform.rotation;
-                    var source = prefab.transform.lossyScale;
+                    var prefabScale = prefab.transform.lossyScale;
                     var visualScale = renderer.transform.lossyScale;
-                    timber.transform.localScale = new Vector3(visualScale.x / source.x, visualScale.y / source.y, visualScale.z / source.z);
+                    timber.transform.localScale = new Vector3(visualScale.x / prefabScale.x, visualScale.y / prefabScale.y, visualScale.z / prefabScale.z);
                     var visualMaterial = renderer.sharedMaterial;
                     var material = new Material(woodRenderer.sharedMaterial);
                     materials.Add(material);
