@@ -138,7 +138,7 @@ namespace SolreTec.FishAttractor
                 if (due == 0L) { zdo.Set(DueKey, ZNet.instance.GetTime().AddSeconds(Plugin.FirstDelay.Value).Ticks); return; }
                 if (now < due) return;
                 // Counts fish within 25 m by comparing squared distance with 625.
-                int nearby = 0; foreach (IMonoUpdater image in Fish.Instances) { var fish = image as Fish; if (fish && ((fish.transform.position - transform.position).sqrMagnitude < 25f * 25f)) nearby++; }
+                int nearby = 0; foreach (IMonoUpdater updater in Fish.Instances) { var fish = updater as Fish; if (fish && ((fish.transform.position - transform.position).sqrMagnitude < 25f * 25f)) nearby++; }
                 // When BaitPolicy.Ready refuses, the due time stays unchanged, so the same check
                 // repeats on every tick.
                 if (!BaitPolicy.Ready(bait.Count, nearby, Plugin.FishLimit.Value, now, due)) {
