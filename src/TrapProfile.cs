@@ -52,7 +52,7 @@ namespace SolreTec.FishAttractor
         public static bool UnlockOnCollection(int before, int after, int catchCredits)
         { return after > before && catchCredits > 0; }
         public static bool Nearby(float x, float z, float y, float bx, float bz, float by)
-        { double dx=x-bx, dz=z-bz; return Math.Abs(y-by) < 100f && dx*dx + dz*dz <= Range*(double)Range; }
+        { double dx=x-bx, dz=z-bz; return Math.Abs(y-by) < 100f && dx*dx + dz*dz <= Range*Range; }
         public static int Available(TrapLedger ledger, float x, float z, float y, double now)
         { return Math.Max(0, Stock - ledger.Harvests.Count(h => h.Time > now - Recovery && Nearby(x, z, y, h.X, h.Z, h.Y))); }
         public static TrapAttempt Step(TrapLedger ledger, string id, long ack, float x, float z, float y, double now, float skill, bool ready, string bait,
